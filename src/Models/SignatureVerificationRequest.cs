@@ -1,0 +1,7 @@
+namespace CertificateServer.Models
+{
+    public class SignatureVerificationRequest
+    {
+        public string PdfContent { get; set; }
+    }
+}

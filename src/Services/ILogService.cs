@@ -1,0 +1,7 @@
+namespace CertificateServer.Services
+{
+    public interface ILogService
+    {
+        void Log(string message);
+    }
+}
