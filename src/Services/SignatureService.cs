@@ -15,7 +15,6 @@ using iText.Layout;
 using iText.Layout.Element;
 using iText.Forms;
 using iText.Forms.Fields;
-using iText.Layout.Properties;
 using Org.BouncyCastle.X509;
 using Path = System.IO.Path;
 
