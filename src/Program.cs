@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Windows.Forms;
+using Microsoft.AspNetCore;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
@@ -17,7 +18,7 @@ namespace CertificateServer
     {
         private static MainForm _mainForm;
         private static LogService _logService;
-        private static IHost _host;
+        private static IWebHost _host;
 
         public static void Log(string message)
         {
@@ -31,7 +32,6 @@ namespace CertificateServer
             try
             {
                 // Postavljanje stilova
-                Application.SetHighDpiMode(HighDpiMode.SystemAware);
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
                 
@@ -113,8 +113,8 @@ namespace CertificateServer
             }
         }
 
-        public static IHostBuilder CreateHostBuilder(string[] args) =>
-            Host.CreateDefaultBuilder(args)
+        public static IWebHostBuilder CreateHostBuilder(string[] args) =>
+            WebHost.CreateDefaultBuilder(args)
                 .ConfigureLogging((context, logging) =>
                 {
                     // This drops the default providers, and the console provider comes back only
@@ -129,30 +129,24 @@ namespace CertificateServer
                 {
                     services.AddSingleton<ILogService>(_logService);
                 })
-                .ConfigureWebHostDefaults(webBuilder =>
-                {
-                    webBuilder.UseStartup<Startup>();
-                })
-                .UseConsoleLifetime(options =>
-                {
-                    options.SuppressStatusMessages = true;
-                });
+                .UseStartup<Startup>()
+                .SuppressStatusMessages(true);
     }
 
     public class Startup
     {
-        public Startup(IConfiguration configuration, Microsoft.AspNetCore.Hosting.IWebHostEnvironment env)
+        public Startup(IConfiguration configuration, Microsoft.AspNetCore.Hosting.IHostingEnvironment env)
         {
             Configuration = configuration;
             _env = env;
         }
 
         public IConfiguration Configuration { get; }
-        private readonly Microsoft.AspNetCore.Hosting.IWebHostEnvironment _env;
+        private readonly Microsoft.AspNetCore.Hosting.IHostingEnvironment _env;
 
         public void ConfigureServices(IServiceCollection services)
         {
-            services.AddControllers();
+            services.AddMvc();
             
             // CORS
             services.AddCors(options =>
@@ -187,7 +181,7 @@ namespace CertificateServer
             Program.Log("Servisi su konfigurirani");
         }
 
-        public void Configure(IApplicationBuilder app, IWebHostEnvironment env)
+        public void Configure(IApplicationBuilder app, Microsoft.AspNetCore.Hosting.IHostingEnvironment env)
         {
             if (env.IsDevelopment())
             {
@@ -216,7 +210,6 @@ namespace CertificateServer
             });
 
             app.UseCors("AllowPdfPotpisnik");
-            app.UseRouting();
 
             // Preflight requests answered by the CORS middleware end before this point, so they
             // are neither timed nor logged.
@@ -233,10 +226,7 @@ namespace CertificateServer
                 Program.Log($"Odgovor: {context.Response.StatusCode} ({duration.TotalMilliseconds:F0}ms)");
             });
 
-            app.UseEndpoints(endpoints =>
-            {
-                endpoints.MapControllers();
-            });
+            app.UseMvc();
 
             Program.Log("Web server je konfiguriran i spreman za rad");
         }
