@@ -454,6 +454,7 @@ namespace CertificateServer.Services
                     
                     // Provjeri integritet i autentičnost potpisa
                     bool isValid = sigData.VerifySignatureIntegrityAndAuthenticity();
+                    result.IsValid = isValid;
                     
                     // Provjeri je li dokument modificiran nakon potpisivanja
                     bool isModified = false;
@@ -601,7 +602,7 @@ namespace CertificateServer.Services
                         DocumentIntegrity = !isModified,
                         CertificateValidity = hasValidChain && !isRevoked,
                         TimestampValidity = signingTime.HasValue,
-                        ErrorMessage = null,
+                        ErrorMessage = result.ValidationDetails.ErrorMessage,
                         Certificate = new CertificateDetails
                         {
                             Subject = cert.SubjectDN.ToString(),
