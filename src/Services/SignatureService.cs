@@ -516,8 +516,9 @@ namespace CertificateServer.Services
                     // Dohvati polje potpisa
                     var signatureField = iText.Forms.PdfAcroForm.GetAcroForm(pdfDoc, true)
                         .GetFormFields()
+                        .Values
                         .OfType<PdfSignatureFormField>()
-                        .FirstOrDefault(f => f.GetFieldName().Equals(signatureName));
+                        .FirstOrDefault(f => f.GetFieldName().ToUnicodeString().Equals(signatureName));
 
                     // Dohvati certifikate iz lanca
                     var certs = sigData.GetCertificates();

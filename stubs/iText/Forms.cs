@@ -20,15 +20,14 @@ namespace iText.Forms
 
         public static PdfAcroForm GetAcroForm(PdfDocument document, bool createIfNotExist) => new PdfAcroForm(document.Reader);
 
-        // Vraća sama polja (ne parove naziv-polje), potpisna kao PdfSignatureFormField
-        public IList<PdfFormField> GetFormFields()
+        // Kao u iText 7: rječnik naziv -> polje, potpisna polja kao PdfSignatureFormField
+        public IDictionary<string, PdfFormField> GetFormFields()
         {
             var fields = _reader.AcroFields;
-            return fields.Fields
-                .Select(field => fields.GetFieldType(field.Key) == Sharp.AcroFields.FIELD_TYPE_SIGNATURE
+            return fields.Fields.ToDictionary(field => field.Key,
+                field => fields.GetFieldType(field.Key) == Sharp.AcroFields.FIELD_TYPE_SIGNATURE
                     ? new PdfSignatureFormField(_reader, field.Key, field.Value)
-                    : new PdfFormField(_reader, field.Key, field.Value))
-                .ToList();
+                    : new PdfFormField(_reader, field.Key, field.Value));
         }
     }
 }
@@ -48,7 +47,7 @@ namespace iText.Forms.Fields
             _item = item;
         }
 
-        public string GetFieldName() => _name;
+        public PdfString GetFieldName() => new PdfString(_name);
 
         public IList<PdfWidgetAnnotation> GetWidgets() => Enumerable.Range(0, _item.Size)
             .Select(i => new PdfWidgetAnnotation(_item.GetWidget(i), new PdfPage(_reader, _item.GetPage(i))))

@@ -97,6 +97,19 @@ namespace iText.Kernel.Pdf
         public Geom.Rectangle GetPageSize() => Geom.Rectangle.From(_reader.GetPageSize(Number));
     }
 
+    // Tekstni PDF objekt; kao u iText 7, Equals ga ne uspoređuje s običnim stringom
+    public class PdfString
+    {
+        private readonly string _value;
+
+        public PdfString(string value)
+        {
+            _value = value;
+        }
+
+        public string ToUnicodeString() => _value;
+    }
+
     // Polje od četiri broja (BBox, Rect) kakvo iText 7 vraća za pravokutnike
     public class PdfArray
     {
