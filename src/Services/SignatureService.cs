@@ -535,6 +535,8 @@ namespace CertificateServer.Services
                         var dotNetCert = new X509Certificate2(certificate.GetEncoded());
                         certChain.Add(dotNetCert);
                     }
+                    // Certifikati ugrađeni u potpis (npr. međucertifikati) koriste se pri izgradnji lanca
+                    chainBuilder.ChainPolicy.ExtraStore.AddRange(certChain.ToArray());
 
                     bool isRevoked = false;
                     string? revocationMethod = "Nije provjereno";

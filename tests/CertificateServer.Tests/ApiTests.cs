@@ -41,8 +41,7 @@ namespace CertificateServer.Tests
     public class ApiTests : IClassFixture<ServerFixture>
     {
         private const string PfxPassword = "lozinka";
-        private static readonly byte[] PfxBytes = File.ReadAllBytes(
-            Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "test.pfx"));
+        private static readonly byte[] PfxBytes = TestFile("test.pfx");
 
         private readonly ServerFixture _fixture;
 
@@ -50,6 +49,9 @@ namespace CertificateServer.Tests
         {
             _fixture = fixture;
         }
+
+        private static byte[] TestFile(string name) => File.ReadAllBytes(
+            Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name));
 
         private HttpResponseMessage Post(string path, object body) => _fixture.Client.PostAsync(path,
             new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json")).Result;
@@ -72,9 +74,9 @@ namespace CertificateServer.Tests
             return stream.ToArray();
         }
 
-        private byte[] SignedPdf()
+        private byte[] SignedPdf(string thumbprint = null)
         {
-            var thumbprint = (string)JObject.Parse(Body(LoadPfx(PfxBytes)))["thumbprint"];
+            thumbprint ??= (string)JObject.Parse(Body(LoadPfx(PfxBytes)))["thumbprint"];
             var response = Post("/api/Signature", new
             {
                 pdfContent = Convert.ToBase64String(TwoPagePdf()),
@@ -196,6 +198,29 @@ namespace CertificateServer.Tests
 
             Assert.False((bool)details["documentIntegrity"]);
             Assert.Equal("Dokument je modificiran nakon potpisivanja", (string)details["errorMessage"]);
+        }
+
+        [Fact]
+        public void VerifyBuildsChainFromEmbeddedCertificates()
+        {
+            // Međucertifikat je samo u potpisu, korijenski je pouzdan na računalu
+            var leaf = new X509Certificate2(TestFile("chain.pfx"), PfxPassword);
+            var root = new X509Certificate2(TestFile("root.cer"));
+            ((SignatureService)_fixture.Server.Host.Services.GetService(typeof(SignatureService))).CacheCertificate(
+                leaf, new X509Certificate2Collection { leaf, new X509Certificate2(TestFile("intermediate.cer")) });
+            using var store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
+            store.Open(OpenFlags.ReadWrite);
+            store.Add(root);
+            try
+            {
+                var details = Verify(SignedPdf(leaf.Thumbprint))["signatures"][0]["validationDetails"]["certificate"];
+
+                Assert.Equal(3, (int)details["chainLength"]);
+            }
+            finally
+            {
+                store.Remove(root);
+            }
         }
 
         [Fact]
