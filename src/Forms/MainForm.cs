@@ -117,7 +117,8 @@ namespace CertificateServer.Forms
         {
             try
             {
-                using var stream = Assembly.GetExecutingAssembly()
+                // Tok ostaje otvoren: GDI+ ga koristi sve dok postoji slika
+                var stream = Assembly.GetExecutingAssembly()
                     .GetManifestResourceStream("CertificateServer.Resources.FF-logo.png");
 
                 if (stream == null)
