@@ -26,7 +26,16 @@ namespace CertificateServer.Controllers
             _logService.Log($"Primljen zahtjev za potpisivanje PDF-a (certifikat: {request.CertificateThumbprint})");
 
             // Konverzija Base64 u byte array
-            var pdfBytes = Convert.FromBase64String(request.PdfContent);
+            byte[] pdfBytes;
+            try
+            {
+                pdfBytes = Convert.FromBase64String(request.PdfContent);
+            }
+            catch (FormatException)
+            {
+                _logService.Log("Greška: Neispravan Base64 format PDF dokumenta");
+                return BadRequest("Neispravan Base64 format PDF dokumenta");
+            }
             _logService.Log($"PDF uspješno dekodiran, veličina: {pdfBytes.Length / 1024} KB");
 
             // Potpisivanje PDF-a
