@@ -117,6 +117,7 @@ namespace CertificateServer.Services
                     
                     if (certChain.Count == 0)
                     {
+                        store.Close();
                         throw new Exception("Certifikat nije pronađen.");
                     }
                     
@@ -138,12 +139,13 @@ namespace CertificateServer.Services
                 }
 
                 // Otvori PDF za potpisivanje
-                PdfReader reader = new PdfReader(tempPdfPath).SetUnethicalReading(true);
+                using PdfReader reader = new PdfReader(tempPdfPath).SetUnethicalReading(true);
                 StampingProperties properties = new StampingProperties();
                 properties.UseAppendMode();
                 properties.PreserveEncryption();
                 
-                PdfSigner signer = new PdfSigner(reader, new FileStream(signedPdfPath, FileMode.Create), properties);
+                using var signedPdfStream = new FileStream(signedPdfPath, FileMode.Create);
+                PdfSigner signer = new PdfSigner(reader, signedPdfStream, properties);
                 signer.SetCertificationLevel(PdfSigner.NOT_CERTIFIED);
                 
                 // Postavi poziciju i izgled potpisa
@@ -156,7 +158,7 @@ namespace CertificateServer.Services
                     PdfSignatureAppearance appearance = signer.GetSignatureAppearance();
                     
                     // Koeficijent za konverziju mm u PDF točke
-                    const float MM_TO_PDF_POINT = 2.855219f;
+                    const float MM_TO_PDF_POINT = 72f / 25.4f;
                     
                     // Dohvati dimenzije stranice
                     var pageSize = signer.GetDocument().GetPage(position.Page).GetPageSize();
@@ -409,7 +411,7 @@ namespace CertificateServer.Services
                             return DateTime.MinValue;
                         }
                     })
-                    .Select(sig => sig.Signature)
+                    .Select(sig => sig.Name)
                     .ToList();
                 
                 _logService.Log($"Pronađeno {sortedSignatures.Count()} validnih potpisa u dokumentu");
@@ -422,7 +424,7 @@ namespace CertificateServer.Services
                 };
                 
                 // Za svaki potpis
-                foreach (string signatureName in signatureNames)
+                foreach (string signatureName in sortedSignatures)
                 {
                     // Dohvati podatke o potpisu
                     PdfPKCS7 sigData = signUtil.ReadSignatureData(signatureName);
@@ -586,6 +588,7 @@ namespace CertificateServer.Services
                     {
                         _logService.Log($"GREŠKA: Nije pronađen potpisni certifikat");
                         result.ValidationDetails.ErrorMessage = "Nije pronađen potpisni certifikat";
+                        validationResults.Add(result);
                         continue;
                     }
                     
@@ -721,7 +724,7 @@ namespace CertificateServer.Services
                 }
 
                 var rect = widget.GetRectangle().ToRectangle();
-                var mmToPdfUnit = 0.35023585f;
+                var mmToPdfUnit = 25.4f / 72f;
 
                 return new SignaturePosition
                 {
