@@ -131,7 +131,7 @@ namespace CertificateServer.Services
                     throw new Exception("Certifikat nema privatni ključ.");
                 }
 
-                // Učitaj certifikats
+                // Učitaj certifikate
                 Org.BouncyCastle.X509.X509Certificate[] chain = new Org.BouncyCastle.X509.X509Certificate[certChain.Count];
                 for (int i = 0; i < chain.Length; i++)
                 {
@@ -174,15 +174,6 @@ namespace CertificateServer.Services
                     var formattedDate = signDate.ToString("dd.MM.yyyy");
                     var formattedTime = signDate.ToString("HH:mm:ss");
                     
-                    // Formatiranje DN-a
-                    var dnParts = cert.Subject.Split(',');
-                    var formattedDN = new System.Text.StringBuilder();
-                    formattedDN.AppendLine("DN:");
-                    foreach (var part in dnParts)
-                    {
-                        formattedDN.AppendLine(part.Trim());
-                    }
-
                     // Postavi vizualni izgled potpisa s proširenim informacijama
                     appearance
                         .SetPageNumber(position.Page)
@@ -200,7 +191,7 @@ namespace CertificateServer.Services
                         .Stroke();
                     
                     // Konstante za pozicioniranje, redoslijedom prikaza na stranici
-                    float defaultOffset = 1f, signLabelOffset = 65f, signatureOffset = 55f, dateAndStampOffset = 40f, timeOffset = 30f, identificationNumberOffset = 15f, signingCreatorOffset = 5f;
+                    float defaultOffset = 1f, signLabelOffset = 65f, signatureOffset = 55f, dateLabelOffset = 40f, dateOffset = 30f, timeLabelOffset = 15f, timeOffset = 5f;
                     
                     // Jedinica pozicioniranja i početna Y pozicija unutar okvira potpisa
                     float unit = 1f, baseY = 0f;
@@ -209,14 +200,14 @@ namespace CertificateServer.Services
                     float defaultX = bbox.GetLeft() + 5 * unit;
                     
                     // Širina stupca s tekstom
-                    float centerX = rect.GetWidth() / 2 - 15 * unit;
+                    float textColumnWidth = rect.GetWidth() / 2 - 15 * unit;
                     
                     // Dodaj tekst o kvalifikaciji
                     var signQualifierText = new iText.Layout.Element.Paragraph("E-potpis:")
                         .SetFont(font)
                         .SetFontSize(7)
                         .SetFontColor(iText.Kernel.Colors.ColorConstants.BLACK)
-                        .SetFixedPosition(defaultX, baseY + signLabelOffset * unit, centerX);
+                        .SetFixedPosition(defaultX, baseY + signLabelOffset * unit, textColumnWidth);
                     new iText.Layout.Canvas(layer2, signer.GetDocument()).Add(signQualifierText);
 
                     var signatureText = new iText.Layout.Element.Paragraph(cert.GetNameInfo(X509NameType.SimpleName, false))
@@ -224,14 +215,14 @@ namespace CertificateServer.Services
                         .SetFontSize(8)
                         .SetBold()
                         .SetFontColor(iText.Kernel.Colors.ColorConstants.BLACK)
-                        .SetFixedPosition(defaultX, baseY + signatureOffset * unit, centerX*2);
+                        .SetFixedPosition(defaultX, baseY + signatureOffset * unit, textColumnWidth*2);
                     new iText.Layout.Canvas(layer2, signer.GetDocument()).Add(signatureText);
 
                     var signDateLabel = new iText.Layout.Element.Paragraph("Datum:")
                         .SetFont(font)
                         .SetFontSize(7)
                         .SetFontColor(iText.Kernel.Colors.ColorConstants.BLACK)
-                        .SetFixedPosition(defaultX, baseY + dateAndStampOffset * unit, centerX);
+                        .SetFixedPosition(defaultX, baseY + dateLabelOffset * unit, textColumnWidth);
                     new iText.Layout.Canvas(layer2, signer.GetDocument()).Add(signDateLabel);
 
                     var dateText = new iText.Layout.Element.Paragraph(formattedDate)
@@ -239,14 +230,14 @@ namespace CertificateServer.Services
                         .SetFontSize(7)
                         .SetBold()
                         .SetFontColor(iText.Kernel.Colors.ColorConstants.BLACK)
-                        .SetFixedPosition(defaultX, baseY + timeOffset * unit, centerX);
+                        .SetFixedPosition(defaultX, baseY + dateOffset * unit, textColumnWidth);
                     new iText.Layout.Canvas(layer2, signer.GetDocument()).Add(dateText);
 
                     var timeLabel = new iText.Layout.Element.Paragraph("Vrijeme:")
                         .SetFont(font)
                         .SetFontSize(7)
                         .SetFontColor(iText.Kernel.Colors.ColorConstants.BLACK)
-                        .SetFixedPosition(defaultX, baseY + identificationNumberOffset * unit, centerX);
+                        .SetFixedPosition(defaultX, baseY + timeLabelOffset * unit, textColumnWidth);
                     new iText.Layout.Canvas(layer2, signer.GetDocument()).Add(timeLabel);
 
                     var timeText = new iText.Layout.Element.Paragraph(formattedTime)
@@ -254,7 +245,7 @@ namespace CertificateServer.Services
                         .SetFontSize(7)
                         .SetBold()
                         .SetFontColor(iText.Kernel.Colors.ColorConstants.BLACK)
-                        .SetFixedPosition(defaultX, baseY + signingCreatorOffset * unit, centerX);
+                        .SetFixedPosition(defaultX, baseY + timeOffset * unit, textColumnWidth);
                     new iText.Layout.Canvas(layer2, signer.GetDocument()).Add(timeText);
 
                     // Dodaj tekst s informacijama o certifikatu
@@ -724,13 +715,13 @@ namespace CertificateServer.Services
                 }
 
                 var rect = widget.GetRectangle().ToRectangle();
-                var mmToPdfUnit = 25.4f / 72f;
+                var pdfPointToMm = 25.4f / 72f;
 
                 return new SignaturePosition
                 {
                     Page = document.GetPageNumber(page),
-                    X = rect.GetX() * mmToPdfUnit,
-                    Y = rect.GetY() * mmToPdfUnit
+                    X = rect.GetX() * pdfPointToMm,
+                    Y = rect.GetY() * pdfPointToMm
                 };
             }
             catch (Exception ex)
