@@ -14,7 +14,7 @@ namespace CertificateServer.Forms
         private readonly PictureBox _logoPictureBox;
         private readonly Label _companyLabel;
         private readonly Label _webLabel;
-        private readonly Label _titleLabel;
+        private readonly Label _subtitleLabel;
         private readonly Label _appNameLabel;
         private readonly Panel _footerPanel;
 
@@ -37,19 +37,19 @@ namespace CertificateServer.Forms
             Controls.Add(_appNameLabel);
 
             // Podnaslov
-            _titleLabel = new Label
+            _subtitleLabel = new Label
             {
                 Text = "Servis za dohvat certifikata i potpisivanje PDF dokumenata",
                 Font = new Font("Segoe UI", 11),
                 AutoSize = true,
                 Location = new Point(20, _appNameLabel.Bottom + 5)
             };
-            Controls.Add(_titleLabel);
+            Controls.Add(_subtitleLabel);
 
             // Log box
             _logBox = new RichTextBox
             {
-                Location = new Point(20, _titleLabel.Bottom + 20),
+                Location = new Point(20, _subtitleLabel.Bottom + 20),
                 Font = new Font("Consolas", 9),
                 ReadOnly = true,
                 BackColor = Color.White,
