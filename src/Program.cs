@@ -193,7 +193,7 @@ namespace CertificateServer
                 Program.Log("Aplikacija je pokrenuta u Production modu");
             }
 
-            // CORS mora biti prije MapControllers
+            // CORS mora biti prije UseMvc
             app.Use(async (context, next) =>
             {
                 // This middleware only logs foreign origins and always passes the request on, so
