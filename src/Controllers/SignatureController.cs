@@ -3,7 +3,6 @@ using System.Security.Cryptography.X509Certificates;
 using Microsoft.AspNetCore.Mvc;
 using CertificateServer.Models;
 using CertificateServer.Services;
-using System.ComponentModel.Design;
 
 namespace CertificateServer.Controllers
 {
